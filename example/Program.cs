@@ -161,6 +161,8 @@ PlayerControllerB SpawnPlayer(ulong clientId, string username, int suit)
     player.playerUsername = username;
     player.isPlayerControlled = true;
     player.currentSuitID = suit;
+    player.gameplayCamera = new GameObject("MainCamera").AddComponent<Camera>();
+    player.gameplayCamera.transform.SetParent(playerObject.transform, false);
     return player;
 }
 

@@ -47,6 +47,11 @@ public class SkinwalkersCompatPlugin : BaseUnityPlugin
 	}
 	private void OnDestroy()
 	{
+		// A duplicate destroyed in Awake installed nothing, so it leaves the live instance's hooks.
+		if (Instance != this)
+		{
+			return;
+		}
 		SceneManager.sceneLoaded -= SkinwalkerNetworkManagerHandler.OnSceneLoaded;
 		MemoryVoiceCapture.Uninstall();
 		DiagnosticWavGuard.Uninstall();
