@@ -12,7 +12,7 @@ namespace SkinwalkersCompat.Tests
         public void RecordingStopsAtTheCapAndKeepsAWholeFile()
         {
             TestWorld.StartPlugin();
-            string path = Path.Combine(Paths(), "diagnostic.wav");
+            string path = Path.Combine(BepInEx.Paths.ConfigPath, "diagnostic.wav");
             var writer = new AudioFileWriter(path, new WaveFormat(48000, 1));
             var segment = new ArraySegment<float>(new float[100000]);
 
@@ -34,7 +34,5 @@ namespace SkinwalkersCompat.Tests
             writer.WriteSamples(new ArraySegment<float>(new float[4096]));
             writer.WriteSamples(new ArraySegment<float>(new float[4096]));
         }
-
-        private static string Paths() => BepInEx.Paths.ConfigPath;
     }
 }
