@@ -1110,8 +1110,8 @@ namespace SkinwalkersCompat
             }
 
             /// <summary>
-            /// Destroy only takes effect at the end of the frame, so old clones are still under the
-            /// rig during the same apply. Their tag keeps IndexBones from indexing them.
+            /// Destroy only takes effect at the end of the frame, so old clones are first taken off
+            /// the rig; the renderer refresh of the same apply then no longer finds them.
             /// </summary>
             public void ClearThirdPartyClones()
             {
@@ -1120,6 +1120,7 @@ namespace SkinwalkersCompat
                     GameObject clone = thirdPartyClones[i];
                     if (clone != null)
                     {
+                        clone.transform.SetParent(null, false);
                         Destroy(clone);
                     }
                 }
