@@ -60,24 +60,23 @@ public class SkinwalkersCompatPlugin : BaseUnityPlugin
 	}
 	private void SetDissonanceLogLevel()
 	{
-		LogCategory[] array = System.Enum.GetValues(typeof(LogCategory)) as LogCategory[];
-		foreach (LogCategory val in array)
+		foreach (LogCategory category in System.Enum.GetValues(typeof(LogCategory)))
 		{
 			// Category value 0 keeps its current level; every other category is raised to Error so
 			// only errors are logged.
-			if (val != 0)
+			if (category != 0)
 			{
-				Logs.SetLogLevel(val, LogLevel.Error);
+				Logs.SetLogLevel(category, LogLevel.Error);
 			}
 		}
 	}
 	private void CreateSkinwalkerModPersistent()
 	{
-		GameObject val = new GameObject("SkinwalkersCompat Mod");
-		val.AddComponent<SkinwalkerModPersistent>();
+		GameObject persistentObject = new GameObject("SkinwalkersCompat Mod");
+		persistentObject.AddComponent<SkinwalkerModPersistent>();
 		// HideAndDontSave plus DontDestroyOnLoad keep the object out of the hierarchy and alive
 		// across scene loads.
-		val.hideFlags = HideFlags.HideAndDontSave;
-		Object.DontDestroyOnLoad(val);
+		persistentObject.hideFlags = HideFlags.HideAndDontSave;
+		Object.DontDestroyOnLoad(persistentObject);
 	}
 }
