@@ -173,8 +173,8 @@ namespace SkinwalkersCompat
 
             // Priority.Last makes this postfix run after other postfixes on the same method, so it
             // sees the enemy after their changes.
-            HarmonyMethod hp = new HarmonyMethod(postfix) { priority = Priority.Last };
-            harmony.Patch(target, postfix: hp);
+            HarmonyMethod postfixMethod = new HarmonyMethod(postfix) { priority = Priority.Last };
+            harmony.Patch(target, postfix: postfixMethod);
         }
 
         /// <summary>
@@ -877,7 +877,7 @@ namespace SkinwalkersCompat
                 }
 
                 Type compType = component.GetType();
-                string ns = compType.FullName ?? string.Empty;
+                string typeName = compType.FullName ?? string.Empty;
 
                 if (component is MeshFilter || component is Renderer)
                 {
@@ -895,7 +895,7 @@ namespace SkinwalkersCompat
                 }
 
                 if (component is MonoBehaviour &&
-                    !ns.StartsWith("UnityEngine.", StringComparison.Ordinal))
+                    !typeName.StartsWith("UnityEngine.", StringComparison.Ordinal))
                 {
                     Object.DestroyImmediate(component);
                 }
