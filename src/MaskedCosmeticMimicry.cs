@@ -1520,7 +1520,6 @@ namespace SkinwalkersCompat
                 {
                     Component cosmetic = spawned[i] as Component;
                     if (cosmetic == null ||
-                        cosmetic == null ||
                         !string.Equals(spawnedIds[i], desired[i], StringComparison.Ordinal))
                     {
                         return false;
@@ -1547,7 +1546,7 @@ namespace SkinwalkersCompat
                 for (int i = 0; i < spawned.Count; i++)
                 {
                     Component cosmetic = spawned[i] as Component;
-                    if (cosmetic != null && cosmetic != null)
+                    if (cosmetic != null)
                     {
                         NormalizeCosmeticObject(cosmetic.gameObject, visible);
                     }
