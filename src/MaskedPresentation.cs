@@ -297,10 +297,10 @@ namespace SkinwalkersCompat
 
                 // Uses the network id in the log when one exists, and the Unity instance id
                 // otherwise.
-                var masterId = masked != null && masked.NetworkObject != null
+                var maskedId = masked != null && masked.NetworkObject != null
                     ? masked.NetworkObject.NetworkObjectId
                     : (uint)GetInstanceID();
-                SkinwalkerLogger.Log($"[MaskedPresentation] Masked #{masterId} voice head pulse queued (duration={clip.length:F2}s).");
+                SkinwalkerLogger.Log($"[MaskedPresentation] Masked #{maskedId} voice head pulse queued (duration={clip.length:F2}s).");
             }
 
             public void OnEnemyKilled()
@@ -357,7 +357,7 @@ namespace SkinwalkersCompat
             /// </summary>
             private void UpdateHeadScale()
             {
-                var wantedMultiplier = 0f;
+                var wantedExtraScale = 0f;
                 var now = Time.time;
                 var strength = GetHeadScaleStrength();
                 var tuningAvailable = TalkingHeadsBridge.TryGetSettings(out var tuningScaleSpeed, out var tuningAmplitudeMultiplier);
@@ -394,19 +394,19 @@ namespace SkinwalkersCompat
                         : 0.8f;
                     // Example: an RMS of 0.2 with gain 2.5 gives 0.5, under the 0.8 cap, so that
                     // pulse wants 0.5 added scale.
-                    wantedMultiplier = Mathf.Max(
-                        wantedMultiplier,
+                    wantedExtraScale = Mathf.Max(
+                        wantedExtraScale,
                         Mathf.Min(amplitude * strengthScale, maxAddedScale));
                 }
 
                 if (!active)
-                    wantedMultiplier = 0f;
+                    wantedExtraScale = 0f;
 
                 // Smoothing toward 0 also brings the head back to rest after the voice stops or
                 // scaling is turned off.
                 extraHeadScale = Mathf.MoveTowards(
                     extraHeadScale,
-                    wantedMultiplier,
+                    wantedExtraScale,
                     scaleResponse * Time.deltaTime);
                 ApplyHeadScale(1f + extraHeadScale);
             }
