@@ -462,7 +462,7 @@ namespace SkinwalkersCompat
                 using var writer = new FastBufferWriter(4, Allocator.Temp, -1);
                 byte protocol = 0;
                 writer.WriteValueSafe(protocol);
-                nm.CustomMessagingManager!.SendNamedMessage(REQUEST_CONFIG_MSG, 0UL, writer,
+                nm.CustomMessagingManager!.SendNamedMessage(REQUEST_CONFIG_MSG, NetworkManager.ServerClientId, writer,
                     NetworkDelivery.ReliableFragmentedSequenced);
             }
             catch (System.Exception e)
@@ -534,11 +534,10 @@ namespace SkinwalkersCompat
             try
             {
                 using var writer = new FastBufferWriter(4, Allocator.Temp, -1);
-                byte protocol = PROTOCOL_VERSION;
-                writer.WriteValueSafe(protocol);
-                nm.CustomMessagingManager!.SendNamedMessage(REQUEST_CONFIG_MSG, 0UL, writer,
+                writer.WriteValueSafe(PROTOCOL_VERSION);
+                nm.CustomMessagingManager!.SendNamedMessage(REQUEST_CONFIG_MSG, NetworkManager.ServerClientId, writer,
                     NetworkDelivery.ReliableFragmentedSequenced);
-                SkinwalkerLogger.Log($"Client requested Skinwalker config from host (protocol v{(byte)PROTOCOL_VERSION}).");
+                SkinwalkerLogger.Log($"Client requested Skinwalker config from host (protocol v{PROTOCOL_VERSION}).");
             }
             catch (System.Exception e)
             {
@@ -571,19 +570,16 @@ namespace SkinwalkersCompat
                 writer.WriteValueSafe(ModdedEnemiesBlacklistRaw ?? "");
                 // Only the type's short Name is sent, and the receiver maps it back through its
                 // own enemy table.
-                int count = EnemyEnabledDict.Count;
-                writer.WriteValueSafe(count);
+                writer.WriteValueSafe(EnemyEnabledDict.Count);
                 foreach (var kvp in EnemyEnabledDict)
                 {
                     writer.WriteValueSafe(kvp.Key.Name);
-                    bool enabled = kvp.Value;
-                    writer.WriteValueSafe(enabled);
+                    writer.WriteValueSafe(kvp.Value);
                 }
                 // Both trailing fields are the ones a receiver reads only if bytes remain, so
                 // older layouts without them still parse.
                 writer.WriteValueSafe(SyncVoicePlayback);
-                byte protocol = PROTOCOL_VERSION;
-                writer.WriteValueSafe(protocol);
+                writer.WriteValueSafe(PROTOCOL_VERSION);
 
                 nm.CustomMessagingManager!.SendNamedMessage(SYNC_CONFIG_MSG, clientId, writer, NetworkDelivery.ReliableSequenced);
                 SkinwalkerLogger.Log($"Sent Skinwalker config to client {clientId} (SyncVoicePlayback={SyncVoicePlayback}).");
@@ -872,8 +868,7 @@ namespace SkinwalkersCompat
             var writer = new FastBufferWriter(estimated, Allocator.Temp, maxCapacity: maxCapacity);
             try
             {
-                ulong networkObjectId = ai.NetworkObjectId;
-                writer.WriteValueSafe(networkObjectId);
+                writer.WriteValueSafe(ai.NetworkObjectId);
                 VoiceAudioCodec.WriteTo(ref writer, in encoded);
 
                 nm.CustomMessagingManager!.SendNamedMessage(PLAY_AUDIO_MSG, targets, writer, NetworkDelivery.ReliableSequenced);
